@@ -1,0 +1,14 @@
+using System.Windows;
+
+namespace Skrypter
+{
+    /// <summary>
+    /// Declares no constructor work; startup comes from the markup's StartupUri.
+    /// </summary>
+    public class App : Application
+    {
+        public App()
+        {
+        }
+    }
+}
