@@ -5,7 +5,7 @@ namespace Skrypter
     /// <summary>
     /// Declares no constructor work; startup comes from the markup's StartupUri.
     /// </summary>
-    public class App : Application
+    public partial class App : Application
     {
         public App()
         {
