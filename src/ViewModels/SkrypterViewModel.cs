@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.IO;
 using System.Collections.ObjectModel;
 using log4net;
@@ -528,8 +528,8 @@ namespace Skrypter.ViewModels
             string sUserID = ServersUserText;
             string sPassWord = ServersPassText;
 
-            string sConnectionString = $"Server={sServerName};User Id={sUserID};Password={sPassWord}";
-            string sConnectionStringWinAuth = $"Server={sServerName};Integrated Security=SSPI";
+            string sConnectionString = $"Server={sServerName};User Id={sUserID};Password={sPassWord};Encrypt=False";
+            string sConnectionStringWinAuth = $"Server={sServerName};Integrated Security=SSPI;Encrypt=False";
 
             if (ServersNameText != null)
             {
@@ -1034,11 +1034,11 @@ namespace Skrypter.ViewModels
 
                             if (Servers[i].IsWinAuthetication)
                             {
-                                CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Integrated Security=SSPI;Connection Timeout=5";
+                                CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Integrated Security=SSPI;Connection Timeout=5;Encrypt=False";
                             }
                             else
                             {
-                                CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; User ID=" + Servers[i].ServerUserName.ToString() + "; Password=" + Servers[i].ServerPassword.ToString() + ";Connection Timeout=5";
+                                CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; User ID=" + Servers[i].ServerUserName.ToString() + "; Password=" + Servers[i].ServerPassword.ToString() + ";Connection Timeout=5;Encrypt=False";
                             }
 
                             string connectDB = CorrectConnectionString;
@@ -1854,7 +1854,7 @@ namespace Skrypter.ViewModels
                                         {
                                             if (Servers[i].IsWinAuthetication)
                                             {
-                                                var CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; Integrated Security=SSPI";
+                                                var CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; Integrated Security=SSPI;Encrypt=False";
                                                 string connectDB = CorrectConnectionString;
                                                 using (SqlConnection sqlConnection = new SqlConnection(connectDB))
                                                 {
@@ -1883,7 +1883,7 @@ namespace Skrypter.ViewModels
                                             }
                                             else
                                             {
-                                                var CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; User ID=" + Servers[i].ServerUserName.ToString() + "; Password=" + Servers[i].ServerPassword.ToString();
+                                                var CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; User ID=" + Servers[i].ServerUserName.ToString() + "; Password=" + Servers[i].ServerPassword.ToString() + ";Encrypt=False";
                                                 string connectDB = CorrectConnectionString;
 
                                                 using (SqlConnection sqlConnection = new SqlConnection(connectDB))
@@ -2109,11 +2109,11 @@ namespace Skrypter.ViewModels
                                                 {
                                                     if (Servers[i].IsWinAuthetication == true)
                                                     {
-                                                        CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; Integrated Security=SSPI";
+                                                        CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; Integrated Security=SSPI;Encrypt=False";
                                                     }
                                                     else
                                                     {
-                                                        CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; User ID=" + Servers[i].ServerUserName.ToString() + "; Password=" + Servers[i].ServerPassword.ToString();
+                                                        CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; User ID=" + Servers[i].ServerUserName.ToString() + "; Password=" + Servers[i].ServerPassword.ToString() + ";Encrypt=False";
                                                     }
 
 
