@@ -29,6 +29,14 @@ namespace Skrypter
             if (viewModel.CloseAction == null)
               viewModel.CloseAction = new Action(Close);
 
+            // TextEditor.Text is no dependency property, so QueryString is joined to it here and in
+            // TextEditor_TextChanged.
+            viewModel.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == "QueryString" && this.textEditor.Text != viewModel.QueryString)
+                    this.textEditor.Text = viewModel.QueryString;
+            };
+
             // Relative path, so it resolves against the working directory and throws if the file
             // is not there.
             using (System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader("Resources\\sql.xml"))
@@ -146,6 +154,27 @@ namespace Skrypter
         private void BtnClearServer_Click(object sender, RoutedEventArgs e)
         {
             this.lbServerList.UnselectAll();
+        }
+
+        private void TextEditor_TextChanged(object sender, EventArgs e)
+        {
+            ((SkrypterViewModel)this.DataContext).QueryString = this.textEditor.Text;
+        }
+
+        private void LbServerList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ((SkrypterViewModel)this.DataContext).SelectedItemList.Execute(null);
+        }
+
+        /// <summary>
+        /// Runs only for a language picked once the window is shown. Refilling the list empties
+        /// the selection, and that change runs nothing, since SLanguage is then null.
+        /// </summary>
+        private void CbLanguages_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var viewModel = (SkrypterViewModel)this.DataContext;
+            if (this.IsLoaded && viewModel.SLanguage != null)
+                viewModel.RefreshSelectedItems.Execute(null);
         }
     }
 }
