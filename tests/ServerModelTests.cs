@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
@@ -66,7 +67,8 @@ namespace Skrypter.Tests
         public void ServerListWithAListenerSurvivesTheSavedFileRoundTrip()
         {
             var servers = new ObservableCollection<ServerModel> { ServerWith("Sales", "Stock") };
-            servers[0].PropertyChanged += (s, e) => { };
+            var changes = new List<string>();
+            servers[0].PropertyChanged += (s, e) => changes.Add(e.PropertyName);
             var formatter = new BinaryFormatter();
 
             ObservableCollection<ServerModel> loaded;
