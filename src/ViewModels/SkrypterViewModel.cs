@@ -118,7 +118,7 @@ namespace Skrypter.ViewModels
 
                     if (UpdateFiles != null)
                     {
-                        string maxupdate = UpdateFiles.Max(m => m.FileName);
+                        string maxupdate = UpdateFiles.OrderBy(m => new Version(m.FileName.Replace(updatename[0], string.Empty).Replace(updatename[1], string.Empty))).Last().FileName;
 
                         var updatevernr = maxupdate;
 
@@ -127,10 +127,10 @@ namespace Skrypter.ViewModels
                             updatevernr = updatevernr.Replace(u, string.Empty);
                         }
 
-                        double intmaxupdate = Convert.ToDouble(updatevernr.Replace(".", ""));
-                        double intcurrentupdate = Convert.ToDouble(currentVer.Replace(".", ""));
+                        Version maxversion = new Version(updatevernr);
+                        Version currentversion = new Version(currentVer);
 
-                        if (intmaxupdate > intcurrentupdate)
+                        if (maxversion > currentversion)
                         {
 
                             MessageBoxResult result = MessageBox.Show(Application.Current.FindResource("Update") as string + Environment.NewLine + Environment.NewLine +
