@@ -34,22 +34,26 @@ namespace Skrypter.Others
             UIElement control = d as UIElement;
             if (control != null)
             {
-                control.Drop += delegate (object s, DragEventArgs a)
-                {
-                    // The command is read at drop time, so a later rebinding takes effect. A null
-                    // command means drops are ignored.
-                    ICommand command = GetBehaviour(d);
-                    if (command != null)
-                    {
-                        if (command.CanExecute(a.Data))
-                        {
-                            command.Execute(a.Data);
-                        }
-                    }
-                };
+                // Removed first, so a rebinding leaves one handler and a drop runs the command once.
+                control.Drop -= Control_Drop;
+                control.Drop += Control_Drop;
             }
             else
                 throw new ApplicationException("Non UIElement");
+        }
+
+        private static void Control_Drop(object s, DragEventArgs a)
+        {
+            // The command is read at drop time, so a later rebinding takes effect. A null
+            // command means drops are ignored.
+            ICommand command = GetBehaviour((DependencyObject)s);
+            if (command != null)
+            {
+                if (command.CanExecute(a.Data))
+                {
+                    command.Execute(a.Data);
+                }
+            }
         }
     }
 }
