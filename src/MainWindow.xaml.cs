@@ -78,7 +78,7 @@ namespace Skrypter
         /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            bool? cocos = null;
+            bool? anyExpanded = null;
 
             foreach(var item in this.tvServers.Items)
             {
@@ -86,16 +86,16 @@ namespace Skrypter
                 // which would throw on the next line.
                 TreeViewItem treeViewItem = this.tvServers.ItemContainerGenerator.ContainerFromItem(item) as TreeViewItem;
                 if (treeViewItem.IsExpanded)
-                    cocos = true;
+                    anyExpanded = true;
             }
 
-            if (cocos == true)
+            if (anyExpanded == true)
             {
                 foreach(var item in this.tvServers.Items)
                 {
                     TreeViewItem treeViewItem = this.tvServers.ItemContainerGenerator.ContainerFromItem(item) as TreeViewItem;
                     treeViewItem.IsExpanded = false;
-                    cocos = false;
+                    anyExpanded = false;
                 }
             }
             else
@@ -104,7 +104,7 @@ namespace Skrypter
                 {
                     TreeViewItem treeViewItem = this.tvServers.ItemContainerGenerator.ContainerFromItem(item) as TreeViewItem;
                     treeViewItem.IsExpanded = true;
-                    cocos = true;
+                    anyExpanded = true;
                 }
             }
         }
