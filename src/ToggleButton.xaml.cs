@@ -72,14 +72,14 @@ namespace Skrypter
                 this.IsChecked = true;
                 this.OnToggle.Visibility = Visibility.Visible;
                 this.OffToggle.Visibility = Visibility.Hidden;
-                this.MoveRight("Right", this.Dot);
+                this.MoveDot("Right", this.Dot);
             } else
             {
                 this.Back.Fill = Off;
                 this.IsChecked = false;
                 this.OnToggle.Visibility = Visibility.Hidden;
                 this.OffToggle.Visibility = Visibility.Visible;
-                this.MoveRight("Left", this.Dot);
+                this.MoveDot("Left", this.Dot);
             }
             
               
@@ -87,12 +87,12 @@ namespace Skrypter
         }
 
         /// <summary>
-        /// v must be a storyboard key in the control's resources, "Right" or "Left"; the dot
-        /// parameter is ignored and Dot is always animated.
+        /// storyboardKey must be a storyboard key in the control's resources, "Right" or "Left";
+        /// the dot parameter is ignored and Dot is always animated.
         /// </summary>
-        private void MoveRight(string v, Ellipse dot)
+        private void MoveDot(string storyboardKey, Ellipse dot)
         {
-            Storyboard sb = this.Resources[v] as Storyboard;
+            Storyboard sb = this.Resources[storyboardKey] as Storyboard;
             sb.Begin(this.Dot);
         }
 
@@ -107,21 +107,21 @@ namespace Skrypter
             if (control.IsChecked)
             {
 
-                control.Back.Fill = new SolidColorBrush(Color.FromRgb(50, 205, 50)); ;
+                control.Back.Fill = control.On;
                 // Writing the same value raises no further change, so this does not recurse.
                 control.IsChecked = true;
                 control.OnToggle.Visibility = Visibility.Visible;
                 control.OffToggle.Visibility = Visibility.Hidden;
-                control.MoveRight("Right", control.Dot);
+                control.MoveDot("Right", control.Dot);
             }
             else
             {
-                control.Back.Fill = new SolidColorBrush(Color.FromRgb(160, 160, 160));
+                control.Back.Fill = control.Off;
                 control.IsChecked = false;
                 control.OnToggle.Visibility = Visibility.Hidden;
                 control.OffToggle.Visibility = Visibility.Visible;
-                control.MoveRight("Left", control.Dot);
-            };
+                control.MoveDot("Left", control.Dot);
+            }
         }
         private void Back_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
