@@ -107,13 +107,13 @@ namespace Skrypter.ViewModels
                 {
                     foreach (string file in Directory.GetFiles(updatefilepath, "SkrypterSetup*.exe", SearchOption.AllDirectories))
                     {
-                        var sqlfile = new FilesModel
+                        var updatefile = new FilesModel
                         {
                             FileID = UpdateFiles.Count + 1,
                             FileName = Path.GetFileName(file),
                             FilePath = Path.GetDirectoryName(file)
                         };
-                        UpdateFiles.Add(sqlfile);
+                        UpdateFiles.Add(updatefile);
                     }
 
                     if (UpdateFiles != null)
@@ -134,8 +134,8 @@ namespace Skrypter.ViewModels
                         {
 
                             MessageBoxResult result = MessageBox.Show(Application.Current.FindResource("Update") as string + Environment.NewLine + Environment.NewLine +
-                            Application.Current.FindResource("UpdateOld") + currentVer.ToString() + Environment.NewLine +
-                            Application.Current.FindResource("UpdateNew") + updatevernr.ToString() + Environment.NewLine + Environment.NewLine +
+                            Application.Current.FindResource("UpdateOld") + currentVer + Environment.NewLine +
+                            Application.Current.FindResource("UpdateNew") + updatevernr + Environment.NewLine + Environment.NewLine +
                             Application.Current.FindResource("UpdateInstaller") + Environment.NewLine + maxupdate, Application.Current.FindResource("Confirmation") as string, MessageBoxButton.YesNo);
                             if (result == MessageBoxResult.Yes)
                             {
@@ -432,8 +432,6 @@ namespace Skrypter.ViewModels
             }
         }
 
-        public ObservableCollection<ServerModel> SrvTemp { get; private set; }
-
         private ObservableCollection<ServerModel> _servers;
 
         public ObservableCollection<ServerModel> Servers
@@ -687,8 +685,7 @@ namespace Skrypter.ViewModels
                 {
                     Servers.Remove(Servers.Where(i => i == SServers).Single());
                     RenumberServersID();
-                    SrvTemp = new ObservableCollection<ServerModel>(Servers.OrderBy(q => q.ServerID));
-                    Servers = SrvTemp;
+                    Servers = new ObservableCollection<ServerModel>(Servers.OrderBy(q => q.ServerID));
 
                     SaveToFile();
                 }
@@ -799,8 +796,7 @@ namespace Skrypter.ViewModels
 
                     SServers.ServerID -= 1;
 
-                    SrvTemp = new ObservableCollection<ServerModel>(Servers.OrderBy(q => q.ServerID));
-                    Servers = SrvTemp;
+                    Servers = new ObservableCollection<ServerModel>(Servers.OrderBy(q => q.ServerID));
 
                     SaveToFile();
                 }
@@ -821,8 +817,7 @@ namespace Skrypter.ViewModels
 
                     SServers.ServerID += 1;
 
-                    SrvTemp = new ObservableCollection<ServerModel>(Servers.OrderBy(q => q.ServerID));
-                    Servers = SrvTemp;
+                    Servers = new ObservableCollection<ServerModel>(Servers.OrderBy(q => q.ServerID));
 
                     SaveToFile();
                 }
@@ -1655,8 +1650,7 @@ namespace Skrypter.ViewModels
 
                     SSqlFile.FileID -= 1;
 
-                    SqlFilesTemp = new ObservableCollection<FilesModel>(SqlFiles.OrderBy(q => q.FileID));
-                    SqlFiles = SqlFilesTemp;
+                    SqlFiles = new ObservableCollection<FilesModel>(SqlFiles.OrderBy(q => q.FileID));
                 }
             }
         }
@@ -1674,8 +1668,7 @@ namespace Skrypter.ViewModels
 
                     SSqlFile.FileID += 1;
 
-                    SqlFilesTemp = new ObservableCollection<FilesModel>(SqlFiles.OrderBy(q => q.FileID));
-                    SqlFiles = SqlFilesTemp;
+                    SqlFiles = new ObservableCollection<FilesModel>(SqlFiles.OrderBy(q => q.FileID));
                 }
             }
         }
@@ -1684,8 +1677,6 @@ namespace Skrypter.ViewModels
         {
             SqlFiles.Clear();
         }
-
-        public ObservableCollection<FilesModel> SqlFilesTemp { get; private set; }
 
         private ObservableCollection<FilesModel> _sqlfiles;
 
