@@ -1036,17 +1036,15 @@ namespace Skrypter.ViewModels
                                 CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; User ID=" + Servers[i].ServerUserName.ToString() + "; Password=" + Servers[i].ServerPassword.ToString() + ";Connection Timeout=5;Encrypt=False";
                             }
 
-                            string connectDB = CorrectConnectionString;
-
-                            using (SqlConnection sqlConnection = new SqlConnection(connectDB))
+                            using (SqlConnection sqlConnection = new SqlConnection(CorrectConnectionString))
                             {
-                                SqlCommand name = new SqlCommand(StringServer, sqlConnection);
+                                SqlCommand command = new SqlCommand(StringServer, sqlConnection);
                                 try
                                 {
                                     sqlConnection.Open();
                                     if (sqlConnection.State.ToString() == "Open")
                                     {
-                                        SqlDataReader reader = name.ExecuteReader();
+                                        SqlDataReader reader = command.ExecuteReader();
                                         while (reader.Read())
                                         {
                                             string dbfromserver = reader["name"].ToString();
@@ -1846,14 +1844,12 @@ namespace Skrypter.ViewModels
                                             if (Servers[i].IsWinAuthetication)
                                             {
                                                 var CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; Integrated Security=SSPI;Encrypt=False";
-                                                string connectDB = CorrectConnectionString;
-                                                using (SqlConnection sqlConnection = new SqlConnection(connectDB))
+                                                using (SqlConnection sqlConnection = new SqlConnection(CorrectConnectionString))
                                                 {
                                                     try
                                                     {
                                                         ScriptInfo = Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString();
                                                         sqlConnection.Open();
-                                                        SqlCommand cmd = new SqlCommand(QueryString, sqlConnection);
                                                         if (sqlConnection.State.ToString() == "Open")
                                                         {
                                                             Server server = new Server(new ServerConnection(sqlConnection));
@@ -1875,15 +1871,12 @@ namespace Skrypter.ViewModels
                                             else
                                             {
                                                 var CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; User ID=" + Servers[i].ServerUserName.ToString() + "; Password=" + Servers[i].ServerPassword.ToString() + ";Encrypt=False";
-                                                string connectDB = CorrectConnectionString;
-
-                                                using (SqlConnection sqlConnection = new SqlConnection(connectDB))
+                                                using (SqlConnection sqlConnection = new SqlConnection(CorrectConnectionString))
                                                 {
                                                     try
                                                     {
                                                         ScriptInfo = Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString();
                                                         sqlConnection.Open();
-                                                        SqlCommand cmd = new SqlCommand(QueryString, sqlConnection);
                                                         
                                                         if (sqlConnection.State.ToString() == "Open")
                                                         {
@@ -2109,9 +2102,7 @@ namespace Skrypter.ViewModels
 
 
 
-                                                    string connectDB = CorrectConnectionString;
-
-                                                    using (SqlConnection sqlConnection = new SqlConnection(connectDB))
+                                                    using (SqlConnection sqlConnection = new SqlConnection(CorrectConnectionString))
                                                     {
                                                         try
                                                         {
@@ -2119,7 +2110,6 @@ namespace Skrypter.ViewModels
                                                             string runstring = File.ReadAllText(SqlFiles[k].FilePath.ToString() + "\\" + SqlFiles[k].FileName.ToString(), System.Text.Encoding.GetEncoding("Windows-1250"));
                                                             ScriptInfo = Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + " - " + SqlFiles[k].FileName.ToString();
                                                             sqlConnection.Open();
-                                                            SqlCommand cmd = new SqlCommand(runstring, sqlConnection);
                                                             if (sqlConnection.State.ToString() == "Open")
                                                             {
                                                                 Server server = new Server(new ServerConnection(sqlConnection));
