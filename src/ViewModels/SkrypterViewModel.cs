@@ -1216,12 +1216,10 @@ namespace Skrypter.ViewModels
         {
             string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Skrypter", "DBNames.xml");
 
-            ObservableCollection<CBNames> CBNameModelPS = new ObservableCollection<CBNames>();
-            CBNameModelPS = CBNamseBase;
             var writer = new XmlSerializer(typeof(ObservableCollection<CBNames>));
-            using (StreamWriter file1 = new StreamWriter((file)))
+            using (StreamWriter stream = new StreamWriter(file))
             {
-                writer.Serialize(file1, CBNameModelPS);
+                writer.Serialize(stream, CBNamseBase);
             }
         }
 
@@ -1232,9 +1230,9 @@ namespace Skrypter.ViewModels
             XmlSerializer reader = new XmlSerializer(typeof(ObservableCollection<CBNames>));
             if (File.Exists(file))
             {
-                using (StreamReader file1 = new StreamReader((file)))
+                using (StreamReader stream = new StreamReader(file))
                 {
-                    CBNamseBase = reader.Deserialize(file1) as ObservableCollection<CBNames>;
+                    CBNamseBase = reader.Deserialize(stream) as ObservableCollection<CBNames>;
                 }
             }
         }
@@ -1357,13 +1355,13 @@ namespace Skrypter.ViewModels
 
         private void SaveScritpToFile()
         {
-            SaveFileDialog openFileDialog = new SaveFileDialog();
-            openFileDialog.Filter = "SQL Files|*.sql";
-            openFileDialog.DefaultExt = ".sql";
-            var dialogRes = openFileDialog.ShowDialog();
+            SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.Filter = "SQL Files|*.sql";
+            saveFileDialog.DefaultExt = ".sql";
+            var dialogRes = saveFileDialog.ShowDialog();
             if (dialogRes == true)
             {
-                File.WriteAllText(openFileDialog.FileName, QueryString);
+                File.WriteAllText(saveFileDialog.FileName, QueryString);
             }
         }
 
@@ -1394,9 +1392,9 @@ namespace Skrypter.ViewModels
                                     ClearQuery();
                                     if (Path.GetExtension(file) == ".sql")
                                     {
-                                        string readFile = File.ReadAllText(file.ToString(), System.Text.Encoding.GetEncoding("Windows-1250"));
+                                        string readFile = File.ReadAllText(file, System.Text.Encoding.GetEncoding("Windows-1250"));
 
-                                        QueryString = readFile.ToString();
+                                        QueryString = readFile;
                                     }
 
                                 }
