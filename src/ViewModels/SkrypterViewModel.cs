@@ -1334,7 +1334,7 @@ namespace Skrypter.ViewModels
         {
             get
             {
-                return new CommandHandler(() => ClearLog2(), () => true);
+                return new CommandHandler(() => ClearQueryLog(), () => true);
             }
         }
 
@@ -1415,7 +1415,7 @@ namespace Skrypter.ViewModels
             QueryString = "";
         }
 
-        private void ClearLog2()
+        private void ClearQueryLog()
         {
             string cleanuplog = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Skrypter", "Logs\\logQuery.log");
             MessageBoxResult result = MessageBox.Show(Application.Current.FindResource("SureLog") as string, Application.Current.FindResource("Confirmation") as string, MessageBoxButton.YesNo);
@@ -1957,7 +1957,7 @@ namespace Skrypter.ViewModels
         {
             get
             {
-                return new CommandHandler(() => ShowLogFileSD(), () => true);
+                return new CommandHandler(() => ShowFileLog(), () => true);
             }
         }
         public bool FileQueryShowLog
@@ -1995,7 +1995,7 @@ namespace Skrypter.ViewModels
         bool _fileQueryLog;
         bool _executing;
 
-        private void ShowLogFileSD()
+        private void ShowFileLog()
         {
             string logfile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Skrypter", "Logs\\logFile.log");
             if (File.Exists(logfile))
@@ -2024,7 +2024,7 @@ namespace Skrypter.ViewModels
         {
 
             bool showfile = false;
-            int firstxecute = 1;
+            int firstexecute = 1;
             bool wasexecuting = false;
             bool showMsg = true;
             bool stopExecute = false;
@@ -2058,7 +2058,7 @@ namespace Skrypter.ViewModels
 
                                 for (int j = 0; j < Servers[i].DBs.Count; j++)
                                 {
-                                    int errorfound1 = 0;
+                                    int dberrorfound = 0;
 
                                         
 
@@ -2076,11 +2076,11 @@ namespace Skrypter.ViewModels
                                                 string CorrectConnectionString;
 
 
-                                                if (firstxecute == 1)
+                                                if (firstexecute == 1)
                                                 {
                                                     LogStart.Info("[START SESSION]\r\n");
                                                     wasexecuting = true;
-                                                    firstxecute++;
+                                                    firstexecute++;
                                                 }
 
                                                 
@@ -2122,7 +2122,7 @@ namespace Skrypter.ViewModels
                                                         {
                                                             LogFile.Error(Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + " - " + SqlFiles[k].FileName.ToString() + " - " + ex + "\r\n");
                                                             errorfound += 1;
-                                                            errorfound1 += 1;
+                                                            dberrorfound += 1;
                                                             Servers[i].DBs[j].IsDBOK = false;
 
                                                             if ((NumberofBases == 1 || (CurrnetBaseNr == NumberofBases)) && (SqlFiles.Count == 1 || (k == SqlFiles.Count - 1)))
@@ -2139,13 +2139,13 @@ namespace Skrypter.ViewModels
                                                                         msgbx.Owner = System.Windows.Application.Current.MainWindow;
 
                                                                         bool? resultmessage = msgbx.RunOtherScript(Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + " - " + SqlFiles[k].FileName.ToString());
-                                                                        bool? resultreeamber = msgbx.RemeberCheckbox();
+                                                                        bool? resultremember = msgbx.RemeberCheckbox();
                                                                         
 
 
                                                                         if (resultmessage != true)
                                                                         {
-                                                                            if (resultreeamber != true)
+                                                                            if (resultremember != true)
                                                                             {
                                                                                 if (SqlFiles.Count == 1)
                                                                                 {
@@ -2172,7 +2172,7 @@ namespace Skrypter.ViewModels
 
                                                                         else
                                                                         {
-                                                                            if (resultreeamber == true)
+                                                                            if (resultremember == true)
                                                                             {
                                                                                 showMsg = false;
                                                                             }
@@ -2196,7 +2196,7 @@ namespace Skrypter.ViewModels
                                                     showfile = true;
                                                 }
 
-                                                if (errorfound1 > 0)
+                                                if (dberrorfound > 0)
                                                 {
                                                     if (Servers[i].IsServerChecked != false)
                                                     {
@@ -2256,7 +2256,7 @@ namespace Skrypter.ViewModels
             {
                 if (showfile)
                 {
-                    ShowLogFileSD();
+                    ShowFileLog();
                 }
             }
 
@@ -2347,11 +2347,6 @@ namespace Skrypter.ViewModels
 
         public void SetTitle()
         {
-            Assembly assembly = Assembly.GetExecutingAssembly();
-
-            FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
-            string versionDate = fileVersionInfo.FileVersion;
-
             string currentVer = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
             TitleProgram = "ver.: " + currentVer;
