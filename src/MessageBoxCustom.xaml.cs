@@ -14,7 +14,7 @@ namespace Skrypter
         /// as No.
         /// </summary>
         public bool Reply;
-        public bool RemeberForAll = false;
+        public bool RememberForAll = false;
         public MessageBoxCustom()
         {
             InitializeComponent();
@@ -44,18 +44,18 @@ namespace Skrypter
         /// <summary>
         /// Mirrors the checkbox through its Checked and Unchecked handlers and starts false.
         /// </summary>
-        public bool RemeberCheckbox()
+        public bool RememberCheckbox()
         {
-            return this.RemeberForAll;
+            return this.RememberForAll;
         }
         private void CheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            this.RemeberForAll = true;
+            this.RememberForAll = true;
         }
 
         private void Chk_Unchecked(object sender, RoutedEventArgs e)
         {
-            this.RemeberForAll = false;
+            this.RememberForAll = false;
         }
     }
 }

@@ -22,6 +22,7 @@ namespace Skrypter.Models
         private bool? _isServerChecked { get; set; }
         private bool? _isServerOK { get; set; }
         private bool _includeServer { get; set; }
+        // Keeps its spelling: DataServers.dat stores the fields under these names.
         private bool _iswinAuthetication { get; set; }
 
         /// <summary>
@@ -128,13 +129,13 @@ namespace Skrypter.Models
         }
 
 
-        public bool IsWinAuthetication
+        public bool IsWinAuthentication
         {
             get => _iswinAuthetication;
             set
             {
                 _iswinAuthetication = value;
-                OnPropertyChanged("IsWinAuthetication");
+                OnPropertyChanged("IsWinAuthentication");
             }
         }
 

@@ -607,7 +607,7 @@ namespace Skrypter.ViewModels
                             {
                                 if (SServers.ServerName == ServersNameText)
                                 {
-                                    selectedserver.IsWinAuthetication = WinAuthentication;
+                                    selectedserver.IsWinAuthentication = WinAuthentication;
                                     SaveToFile();
                                 }
                                 else
@@ -615,7 +615,7 @@ namespace Skrypter.ViewModels
                                     if (!Servers.Any(i => i.ServerName == ServersNameText))
                                     {
                                         selectedserver.ServerName = ServersNameText;
-                                        selectedserver.IsWinAuthetication = WinAuthentication;
+                                        selectedserver.IsWinAuthentication = WinAuthentication;
                                         SaveToFile();
                                     }
 
@@ -643,7 +643,7 @@ namespace Skrypter.ViewModels
                                         {
                                             selectedserver.ServerUserName = ServersUserText;
                                             selectedserver.ServerPassword = ServersPassText;
-                                            selectedserver.IsWinAuthetication = WinAuthentication;
+                                            selectedserver.IsWinAuthentication = WinAuthentication;
                                             SaveToFile();
 
 
@@ -655,7 +655,7 @@ namespace Skrypter.ViewModels
                                                 selectedserver.ServerName = ServersNameText;
                                                 selectedserver.ServerUserName = ServersUserText;
                                                 selectedserver.ServerPassword = ServersPassText;
-                                                selectedserver.IsWinAuthetication = WinAuthentication;
+                                                selectedserver.IsWinAuthentication = WinAuthentication;
                                                 SaveToFile();
                                             }
 
@@ -708,7 +708,7 @@ namespace Skrypter.ViewModels
                 ServersNameText = SServers.ServerName;
                 ServersUserText = SServers.ServerUserName;
                 ServersPassText = SServers.ServerPassword;
-                WinAuthentication = SServers.IsWinAuthetication;
+                WinAuthentication = SServers.IsWinAuthentication;
             }
             else
             {
@@ -730,7 +730,7 @@ namespace Skrypter.ViewModels
                             {
                                 ServerID = Servers.Count + 1,
                                 ServerName = ServersNameText,
-                                IsWinAuthetication = true
+                                IsWinAuthentication = true
                             };
                             Servers.Add(newserver);
                             SaveToFile();
@@ -1027,7 +1027,7 @@ namespace Skrypter.ViewModels
                         {
 
 
-                            if (Servers[i].IsWinAuthetication)
+                            if (Servers[i].IsWinAuthentication)
                             {
                                 CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Integrated Security=SSPI;Connection Timeout=5;Encrypt=False";
                             }
@@ -1316,7 +1316,7 @@ namespace Skrypter.ViewModels
         {
             get
             {
-                return new CommandHandler(() => SaveScritpToFile(), () => true);
+                return new CommandHandler(() => SaveScriptToFile(), () => true);
             }
         }
 
@@ -1353,7 +1353,7 @@ namespace Skrypter.ViewModels
 
         string _queryString;
 
-        private void SaveScritpToFile()
+        private void SaveScriptToFile()
         {
             SaveFileDialog saveFileDialog = new SaveFileDialog();
             saveFileDialog.Filter = "SQL Files|*.sql";
@@ -1478,7 +1478,7 @@ namespace Skrypter.ViewModels
         {
             get
             {
-                return new CommandHandler(() => OpenSctiptFile(), () => true);
+                return new CommandHandler(() => OpenScriptFile(), () => true);
             }
         }
 
@@ -1486,7 +1486,7 @@ namespace Skrypter.ViewModels
         {
             get
             {
-                return new CommandHandler(() => OpenSctiptFolder(), () => true);
+                return new CommandHandler(() => OpenScriptFolder(), () => true);
             }
         }
 
@@ -1513,7 +1513,7 @@ namespace Skrypter.ViewModels
             }
         }
 
-        private void OpenSctiptFile()
+        private void OpenScriptFile()
         {
             if (SSqlFile != null)
             {
@@ -1521,7 +1521,7 @@ namespace Skrypter.ViewModels
             }
         }
 
-        private void OpenSctiptFolder()
+        private void OpenScriptFolder()
         {
             if (SSqlFile != null)
             {
@@ -1839,7 +1839,7 @@ namespace Skrypter.ViewModels
                                         myVisibility = true;
                                         await Task.Run(() =>
                                         {
-                                            if (Servers[i].IsWinAuthetication)
+                                            if (Servers[i].IsWinAuthentication)
                                             {
                                                 var CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; Integrated Security=SSPI;Encrypt=False";
                                                 using (SqlConnection sqlConnection = new SqlConnection(CorrectConnectionString))
@@ -2030,7 +2030,7 @@ namespace Skrypter.ViewModels
             bool stopExecute = false;
             
 
-            CurrnetBaseNr = 0;
+            CurrentBaseNr = 0;
 
             
 
@@ -2067,7 +2067,7 @@ namespace Skrypter.ViewModels
                                         if (Servers[i].DBs[j].IsDbChecked == true)
                                         {
 
-                                            CurrnetBaseNr++;
+                                            CurrentBaseNr++;
                                             IsBusy = true;
                                             myVisibility = true;
 
@@ -2089,7 +2089,7 @@ namespace Skrypter.ViewModels
                                                 for (int k = 0; k < SqlFiles.Count; k++)
 
                                                 {
-                                                    if (Servers[i].IsWinAuthetication == true)
+                                                    if (Servers[i].IsWinAuthentication == true)
                                                     {
                                                         CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; Integrated Security=SSPI;Encrypt=False";
                                                     }
@@ -2125,7 +2125,7 @@ namespace Skrypter.ViewModels
                                                             dberrorfound += 1;
                                                             Servers[i].DBs[j].IsDBOK = false;
 
-                                                            if ((NumberofBases == 1 || (CurrnetBaseNr == NumberofBases)) && (SqlFiles.Count == 1 || (k == SqlFiles.Count - 1)))
+                                                            if ((NumberofBases == 1 || (CurrentBaseNr == NumberofBases)) && (SqlFiles.Count == 1 || (k == SqlFiles.Count - 1)))
                                                             {
 
                                                             }
@@ -2139,7 +2139,7 @@ namespace Skrypter.ViewModels
                                                                         msgbx.Owner = System.Windows.Application.Current.MainWindow;
 
                                                                         bool? resultmessage = msgbx.RunOtherScript(Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + " - " + SqlFiles[k].FileName.ToString());
-                                                                        bool? resultremember = msgbx.RemeberCheckbox();
+                                                                        bool? resultremember = msgbx.RememberCheckbox();
                                                                         
 
 
@@ -2290,7 +2290,7 @@ namespace Skrypter.ViewModels
             }
         }
 
-        public int CurrnetBaseNr = 0;
+        public int CurrentBaseNr = 0;
 
         #endregion
 
