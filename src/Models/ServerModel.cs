@@ -22,7 +22,7 @@ namespace Skrypter.Models
         private bool? _isServerChecked { get; set; }
         private bool? _isServerOK { get; set; }
         private bool _includeServer { get; set; }
-        // Keeps its spelling: DataServers.dat stores the fields under these names.
+        // Keeps its spelling: DataServers.dat stores this field by its name.
         private bool _iswinAuthetication { get; set; }
 
         /// <summary>
