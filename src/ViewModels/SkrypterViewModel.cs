@@ -1029,11 +1029,11 @@ namespace Skrypter.ViewModels
 
                             if (Servers[i].IsWinAuthentication)
                             {
-                                CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Integrated Security=SSPI;Connection Timeout=5;Encrypt=False";
+                                CorrectConnectionString = "Data Source=" + Servers[i].ServerName + "; Integrated Security=SSPI;Connection Timeout=5;Encrypt=False";
                             }
                             else
                             {
-                                CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; User ID=" + Servers[i].ServerUserName.ToString() + "; Password=" + Servers[i].ServerPassword.ToString() + ";Connection Timeout=5;Encrypt=False";
+                                CorrectConnectionString = "Data Source=" + Servers[i].ServerName + "; User ID=" + Servers[i].ServerUserName + "; Password=" + Servers[i].ServerPassword + ";Connection Timeout=5;Encrypt=False";
                             }
 
                             using (SqlConnection sqlConnection = new SqlConnection(CorrectConnectionString))
@@ -1067,9 +1067,9 @@ namespace Skrypter.ViewModels
 
                                 catch (Exception ex)
                                 {
-                                    LogBases.Error(Servers[i].ServerName.ToString() + " - " + ex + "\r\n");
+                                    LogBases.Error(Servers[i].ServerName + " - " + ex + "\r\n");
                                     Servers[i].IsServerOK = false;
-                                    System.Windows.MessageBox.Show(Servers[i].ServerName.ToString() + " - " + System.Windows.Application.Current.FindResource("TestServerConFail"), System.Windows.Application.Current.FindResource("ConnectionFail") as string, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+                                    System.Windows.MessageBox.Show(Servers[i].ServerName + " - " + System.Windows.Application.Current.FindResource("TestServerConFail"), System.Windows.Application.Current.FindResource("ConnectionFail") as string, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
 
                                 }
                             }
@@ -1841,12 +1841,12 @@ namespace Skrypter.ViewModels
                                         {
                                             if (Servers[i].IsWinAuthentication)
                                             {
-                                                var CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; Integrated Security=SSPI;Encrypt=False";
+                                                var CorrectConnectionString = "Data Source=" + Servers[i].ServerName + "; Initial Catalog=" + Servers[i].DBs[j].DbName + "; Integrated Security=SSPI;Encrypt=False";
                                                 using (SqlConnection sqlConnection = new SqlConnection(CorrectConnectionString))
                                                 {
                                                     try
                                                     {
-                                                        ScriptInfo = Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString();
+                                                        ScriptInfo = Servers[i].ServerName + " - " + Servers[i].DBs[j].DbName;
                                                         sqlConnection.Open();
                                                         if (sqlConnection.State.ToString() == "Open")
                                                         {
@@ -1855,25 +1855,25 @@ namespace Skrypter.ViewModels
                                                         }
                                                         sqlConnection.Close();
                                                         Servers[i].DBs[j].IsDBOK = true;
-                                                        LogQuery.Info(Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + " Commands completed successfully.\r\n");
+                                                        LogQuery.Info(Servers[i].ServerName + " - " + Servers[i].DBs[j].DbName + " Commands completed successfully.\r\n");
                                                     }
 
                                                     catch (Exception ex)
                                                     {
                                                         errorfound += 1;
                                                         Servers[i].DBs[j].IsDBOK = false;
-                                                        LogQuery.Error(Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + ": " + ex + "\r\n");
+                                                        LogQuery.Error(Servers[i].ServerName + " - " + Servers[i].DBs[j].DbName + ": " + ex + "\r\n");
                                                     }
                                                 }
                                             }
                                             else
                                             {
-                                                var CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; User ID=" + Servers[i].ServerUserName.ToString() + "; Password=" + Servers[i].ServerPassword.ToString() + ";Encrypt=False";
+                                                var CorrectConnectionString = "Data Source=" + Servers[i].ServerName + "; Initial Catalog=" + Servers[i].DBs[j].DbName + "; User ID=" + Servers[i].ServerUserName + "; Password=" + Servers[i].ServerPassword + ";Encrypt=False";
                                                 using (SqlConnection sqlConnection = new SqlConnection(CorrectConnectionString))
                                                 {
                                                     try
                                                     {
-                                                        ScriptInfo = Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString();
+                                                        ScriptInfo = Servers[i].ServerName + " - " + Servers[i].DBs[j].DbName;
                                                         sqlConnection.Open();
                                                         
                                                         if (sqlConnection.State.ToString() == "Open")
@@ -1884,14 +1884,14 @@ namespace Skrypter.ViewModels
                                                         sqlConnection.Close();
                                                         Servers[i].DBs[j].IsDBOK = true;
                                                        
-                                                        LogQuery.Info(Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + " Commands completed successfully.\r\n");
+                                                        LogQuery.Info(Servers[i].ServerName + " - " + Servers[i].DBs[j].DbName + " Commands completed successfully.\r\n");
                                                     }
 
                                                     catch (Exception ex)
                                                     {
                                                         errorfound += 1;
                                                         Servers[i].DBs[j].IsDBOK = false;
-                                                        LogQuery.Error(Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + ": " + ex + "\r\n");
+                                                        LogQuery.Error(Servers[i].ServerName + " - " + Servers[i].DBs[j].DbName + ": " + ex + "\r\n");
                                                     }
                                                 }
                                             }
@@ -2091,11 +2091,11 @@ namespace Skrypter.ViewModels
                                                 {
                                                     if (Servers[i].IsWinAuthentication == true)
                                                     {
-                                                        CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; Integrated Security=SSPI;Encrypt=False";
+                                                        CorrectConnectionString = "Data Source=" + Servers[i].ServerName + "; Initial Catalog=" + Servers[i].DBs[j].DbName + "; Integrated Security=SSPI;Encrypt=False";
                                                     }
                                                     else
                                                     {
-                                                        CorrectConnectionString = "Data Source=" + Servers[i].ServerName.ToString() + "; Initial Catalog=" + Servers[i].DBs[j].DbName.ToString() + "; User ID=" + Servers[i].ServerUserName.ToString() + "; Password=" + Servers[i].ServerPassword.ToString() + ";Encrypt=False";
+                                                        CorrectConnectionString = "Data Source=" + Servers[i].ServerName + "; Initial Catalog=" + Servers[i].DBs[j].DbName + "; User ID=" + Servers[i].ServerUserName + "; Password=" + Servers[i].ServerPassword + ";Encrypt=False";
                                                     }
 
 
@@ -2105,8 +2105,8 @@ namespace Skrypter.ViewModels
                                                         try
                                                         {
 
-                                                            string runstring = File.ReadAllText(SqlFiles[k].FilePath.ToString() + "\\" + SqlFiles[k].FileName.ToString(), System.Text.Encoding.GetEncoding("Windows-1250"));
-                                                            ScriptInfo = Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + " - " + SqlFiles[k].FileName.ToString();
+                                                            string runstring = File.ReadAllText(SqlFiles[k].FilePath + "\\" + SqlFiles[k].FileName, System.Text.Encoding.GetEncoding("Windows-1250"));
+                                                            ScriptInfo = Servers[i].ServerName + " - " + Servers[i].DBs[j].DbName + " - " + SqlFiles[k].FileName;
                                                             sqlConnection.Open();
                                                             if (sqlConnection.State.ToString() == "Open")
                                                             {
@@ -2115,12 +2115,12 @@ namespace Skrypter.ViewModels
                                                             }
                                                             sqlConnection.Close();
                                                             Servers[i].DBs[j].IsDBOK = true;
-                                                            LogFile.Info(Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + " - " + SqlFiles[k].FileName.ToString() + " Commands completed successfully.\r\n");
+                                                            LogFile.Info(Servers[i].ServerName + " - " + Servers[i].DBs[j].DbName + " - " + SqlFiles[k].FileName + " Commands completed successfully.\r\n");
                                                         }
 
                                                         catch (Exception ex)
                                                         {
-                                                            LogFile.Error(Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + " - " + SqlFiles[k].FileName.ToString() + " - " + ex + "\r\n");
+                                                            LogFile.Error(Servers[i].ServerName + " - " + Servers[i].DBs[j].DbName + " - " + SqlFiles[k].FileName + " - " + ex + "\r\n");
                                                             errorfound += 1;
                                                             dberrorfound += 1;
                                                             Servers[i].DBs[j].IsDBOK = false;
@@ -2138,7 +2138,7 @@ namespace Skrypter.ViewModels
                                                                         MessageBoxCustom msgbx = new MessageBoxCustom();
                                                                         msgbx.Owner = System.Windows.Application.Current.MainWindow;
 
-                                                                        bool? resultmessage = msgbx.RunOtherScript(Servers[i].ServerName.ToString() + " - " + Servers[i].DBs[j].DbName.ToString() + " - " + SqlFiles[k].FileName.ToString());
+                                                                        bool? resultmessage = msgbx.RunOtherScript(Servers[i].ServerName + " - " + Servers[i].DBs[j].DbName + " - " + SqlFiles[k].FileName);
                                                                         bool? resultremember = msgbx.RememberCheckbox();
                                                                         
 
